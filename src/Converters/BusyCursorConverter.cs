@@ -34,7 +34,7 @@ namespace Bootstrapper.UI.VROC.Converters
                 return Cursors.Arrow;
             }
 
-            return (Cursor)Cursors.Wait;
+            return Cursors.Wait;
         }
         
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
